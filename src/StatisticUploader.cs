@@ -29,8 +29,10 @@ namespace StatisticUploader
     // LOKALNA PUTANJA DO DATOTEKE ZA UPLOAD (OBICNO C://LIVE//DATA.HTM)
     private string dataPath = "c://live//data.htm";
     
-    private string userName = "FTP_USER";
-    private string password = "FTP_PASSWORD";
+    private string userName = Properties.Settings.Default.userName;
+    private string password = Properties.Settings.Default.password;
+    // Held by the running upload, as uploads share input and name.
+    private object uploading = new object();
 
     /// <summary>
     /// Nine entries whose indices follow the order of the combo box items. Index 8 is the "Other
@@ -196,17 +198,19 @@ namespace StatisticUploader
     // UPLOAD CELOG SADRZAJA DATOTEKE, AKO DATOTEKA NIJE PRAZNA I POSTOJI
     private void upload()
     {
+      if (!Monitor.TryEnter(this.uploading))
+        return;
       try
       {
         // AKO SE UCITA DATOTEKA KOJA IMA SVE POTREBNE ELEMENTE
-        if (this.readFile())
+        if ((bool)this.Invoke(new Func<bool>(this.readFile)))
         {
           // generisanje imena datoteke
-          this.getFileName();
+          this.Invoke(new MethodInvoker(this.getFileName));
           // otvaranje datotetke
           FileInfo fi = new FileInfo(name);
           // formiranje URI-ja datoteke
-          FtpWebRequest myRequest = (FtpWebRequest)WebRequest.Create(livePath[comboBox1.SelectedIndex] + fi);
+          FtpWebRequest myRequest = (FtpWebRequest)WebRequest.Create(livePath[(int)this.Invoke(new Func<int>(() => comboBox1.SelectedIndex))] + fi);
           // prosledjivanje zahteva na server
           myRequest.Method = WebRequestMethods.Ftp.UploadFile;
           // UPLOADIMO DATOTEKU
@@ -217,9 +221,8 @@ namespace StatisticUploader
           byte[] b = System.Text.Encoding.UTF8.GetBytes(input);
           // The length is the UTF-8 byte count, not the character count.
           myRequest.ContentLength = b.Length;
-          Stream s = myRequest.GetRequestStream();
-          s.Write(b, 0, b.Length);
-          s.Close();
+          using (Stream s = myRequest.GetRequestStream())
+            s.Write(b, 0, b.Length);
           FtpWebResponse myResponse = (FtpWebResponse)myRequest.GetResponse();
           // Reply 226 means the transfer completed. Only then is success logged. Error replies
           // make GetResponse throw into the catch below.
@@ -230,18 +233,19 @@ namespace StatisticUploader
             // Field 10 of each team block holds the score that is shown in the log.
             statistics1 = Regex.Split(Regex.Split(input, @"<DIV id=d>")[1], @";")[10];
             statistics2 = Regex.Split(Regex.Split(input, @"<DIV id=g>")[1], @";")[10];
-            this.txtLog.AppendText("[" + DateTime.Now.ToString("HH:mm:ss") + "] File sent successfully (" + statistics1 + ":" + statistics2 + ")\r\n");
+            this.log("[" + DateTime.Now.ToString("HH:mm:ss") + "] File sent successfully (" + statistics1 + ":" + statistics2 + ")\r\n");
           }
           myResponse.Close();
         }
       }
       catch (Exception ex)
       {
-        this.txtLog.AppendText("[" + DateTime.Now.ToString("HH:mm:ss") + "] " + ex.Message.ToString() + "\r\n");
+        this.log("[" + DateTime.Now.ToString("HH:mm:ss") + "] " + ex.Message.ToString() + "\r\n");
       }
       // The result script is sent even when the live upload failed. It re-reads the file on its
       // own.
       this.upload_result();
+      Monitor.Exit(this.uploading);
     }
 
     // UPLAOD REZULTATA
@@ -250,14 +254,14 @@ namespace StatisticUploader
       try
       {
         // AKO SE UCITA DATOTEKA KOJA IMA SVE POTREBNE ELEMENTE
-        if (this.readFile())
+        if ((bool)this.Invoke(new Func<bool>(this.readFile)))
         {
           // generisanje imena datoteke
-          this.getFileName();
+          this.Invoke(new MethodInvoker(this.getFileName));
           // otvaranje datoteke
           FileInfo fi = new FileInfo(name);
           // formiranje URI-ja datoteke
-          FtpWebRequest myRequest = (FtpWebRequest)WebRequest.Create(resultPath[comboBox1.SelectedIndex] + fi);
+          FtpWebRequest myRequest = (FtpWebRequest)WebRequest.Create(resultPath[(int)this.Invoke(new Func<int>(() => comboBox1.SelectedIndex))] + fi);
           // prosledjivanje zahteva na server
           myRequest.Method = WebRequestMethods.Ftp.UploadFile;
           // ---- UPLOAD ----
@@ -277,23 +281,30 @@ namespace StatisticUploader
           string content = "<?php $r_c[" + key + "]=" + phpValue(matchName) + "; $r_m[" + key + "]=" + phpValue(matchNumber) + "; $r_d[" + key + "]=" + phpValue(Result1) + "; $r_g[" + key + "]=" + phpValue(Result2) + "; ?>";
           byte[] b = System.Text.Encoding.UTF8.GetBytes(content);
           myRequest.ContentLength = b.Length;
-          Stream s = myRequest.GetRequestStream();
-          s.Write(b, 0, b.Length);
-          s.Close();
+          using (Stream s = myRequest.GetRequestStream())
+            s.Write(b, 0, b.Length);
           FtpWebResponse myResponse = (FtpWebResponse)myRequest.GetResponse();
           if (myResponse.StatusDescription.Substring(0, 3) == "226")
           {
-            this.txtLog.AppendText("[" + DateTime.Now.ToString("HH:mm:ss") + "] Result sent successfully (" + Result1 + ":" + Result2 + ")\r\n");
+            this.log("[" + DateTime.Now.ToString("HH:mm:ss") + "] Result sent successfully (" + Result1 + ":" + Result2 + ")\r\n");
           }
           myResponse.Close();
         }
       }
       catch (Exception ex)
       {
-        this.txtLog.AppendText("[" + DateTime.Now.ToString("HH:mm:ss") + "] " + ex.Message.ToString() + "\r\n");
+        this.log("[" + DateTime.Now.ToString("HH:mm:ss") + "] " + ex.Message.ToString() + "\r\n");
       }
     }
     
+    // UPIS U LOG IZ NITI ZA UPLOAD, NA NITI PROZORA
+    private void log(string text)
+    {
+      // Once the window is closed, an upload still running has no log to write to.
+      if (this.IsHandleCreated)
+        this.Invoke(new Action<string>(this.txtLog.AppendText), text);
+    }
+
     // PHP STRING LITERAL U JEDNOSTRUKIM NAVODNICIMA
     private string phpString(string v)
     {
@@ -317,7 +328,7 @@ namespace StatisticUploader
     {
       // STVARAMO ZASEBNU NIT KOJA RADI UPLOAD NA SERVER
       Thread thread = new Thread(upload);
-      // Each tick starts a new thread and does not wait for the previous upload to finish.
+      // Each tick starts a new thread, which skips its upload while the previous one still runs.
       thread.Start();
     }
 

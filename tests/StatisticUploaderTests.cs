@@ -11,6 +11,7 @@ namespace StatisticUploader.Tests
 {
   // Each test runs the real form over its own working folder, against pyftpdlib on port 21 over a
   // fresh root. Tests of one class run one at a time, so they share the current folder and port.
+  // Touching a control off the thread that made it throws, as it does on Windows under a debugger.
   public class StatisticUploaderTests : IDisposable
   {
     private const string name = "cukaricki_fmp__beograd_.php";
@@ -23,6 +24,7 @@ namespace StatisticUploader.Tests
 
     public StatisticUploaderTests()
     {
+      Control.CheckForIllegalCrossThreadCalls = true;
       root = Path.Combine(work, "root");
       foreach (string folder in new string[] { "ukkls/live", "ukkls/result", "live", "result" })
         Directory.CreateDirectory(Path.Combine(root, folder));

@@ -13,5 +13,21 @@ namespace StatisticUploader.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("FTP_USER")]
+        public string userName {
+            get {
+                return ((string)(this["userName"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("FTP_PASSWORD")]
+        public string password {
+            get {
+                return ((string)(this["password"]));
+            }
+        }
     }
 }
