@@ -133,7 +133,7 @@ namespace StatisticUploader
     }
 
     // ENKODIRANJE STRINGOVA U ODGOVARAJUCU FORMU
-    private string en(string t)
+    private string encode(string t)
     {
       StringBuilder text = new StringBuilder(t);
       // Punctuation and spaces become '_' and Serbian letters become ASCII, so team names can form
@@ -166,17 +166,17 @@ namespace StatisticUploader
     // GENERISANJE IMENA DATOTEKE (PHP FAJLA) KOJA SE SALJE NA LIVE SERVER
     private void getFileName()
     {
-      string check = "";
+      string fileName = "";
       string team1 = "";
       string team2 = "";
 
       team1 = Regex.Split(Regex.Split(input, @"<DIV id=d>")[1], @";")[0];
-      check = check + en(team1) + "_";
+      fileName = fileName + encode(team1) + "_";
       team2 = Regex.Split(Regex.Split(input, @"<DIV id=g>")[1], @";")[0];
-      check += en(team2);
-      check += ".php";
+      fileName += encode(team2);
+      fileName += ".php";
       // Team names "Crvena Zvezda" and "Partizan" give "crvena_zvezda_partizan.php".
-      check = check.ToLower();
+      fileName = fileName.ToLower();
      
       // Maps the league heading to a combo index. Setting the index fires SelectedIndexChanged,
       // which logs the league and locks the combo box. An unmatched heading leaves the selection
@@ -192,7 +192,7 @@ namespace StatisticUploader
         case "KADETSKA LIGA SRBIJE": this.comboBox1.SelectedIndex = 6; break;
         case "ZENSKA KADETSKA LIGA": this.comboBox1.SelectedIndex = 7; break;  
       }
-      name = check;
+      name = fileName;
     }
 
     // UPLOAD CELOG SADRZAJA DATOTEKE, AKO DATOTEKA NIJE PRAZNA I POSTOJI
