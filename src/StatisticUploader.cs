@@ -272,9 +272,9 @@ namespace StatisticUploader
           // Splits the league block only up to its closing tag. The match name and number are the
           // third- and second-to-last fields, because the last field is whatever follows the final
           // ';'.
-          string[] array = Regex.Split(Regex.Split(Regex.Split(input, @"<DIV id=ut>")[1], @"</DIV>")[0], ";");
-          string matchName = array[array.Length - 3];
-          string matchNumber = array[array.Length - 2];
+          string[] fields = Regex.Split(Regex.Split(Regex.Split(input, @"<DIV id=ut>")[1], @"</DIV>")[0], ";");
+          string matchName = fields[fields.Length - 3];
+          string matchNumber = fields[fields.Length - 2];
           string Result1 = Regex.Split(Regex.Split(input, @"<DIV id=d>")[1], @";")[10];
           string Result2 = Regex.Split(Regex.Split(input, @"<DIV id=g>")[1], @";")[10];
           string key = phpString(fileID);
