@@ -138,8 +138,8 @@ namespace StatisticUploader
       StringBuilder text = new StringBuilder(t);
       // Punctuation and spaces become '_' and Serbian letters become ASCII, so team names can form
       // a file name. "Đ" expands to two letters.
-      text.Replace("\u0027", "_");
-      text.Replace('\u0022', '_');
+      text.Replace("'", "_");
+      text.Replace('"', '_');
       text.Replace(' ', '_');
       text.Replace('-', '_');
       text.Replace('.', '_');
