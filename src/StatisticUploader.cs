@@ -240,7 +240,7 @@ namespace StatisticUploader
       }
       catch (Exception ex)
       {
-        this.log("[" + DateTime.Now.ToString("HH:mm:ss") + "] " + ex.Message.ToString() + "\r\n");
+        this.log("[" + DateTime.Now.ToString("HH:mm:ss") + "] " + ex.Message + "\r\n");
       }
       // The result script is sent even when the live upload failed. It re-reads the file on its
       // own.
@@ -293,7 +293,7 @@ namespace StatisticUploader
       }
       catch (Exception ex)
       {
-        this.log("[" + DateTime.Now.ToString("HH:mm:ss") + "] " + ex.Message.ToString() + "\r\n");
+        this.log("[" + DateTime.Now.ToString("HH:mm:ss") + "] " + ex.Message + "\r\n");
       }
     }
     
